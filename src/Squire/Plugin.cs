@@ -379,6 +379,7 @@ namespace Squire
 
         private void Debug(string error, string trace)
         {
+            System.Diagnostics.Trace.WriteLine(error + Environment.NewLine + trace, "Squire");
         }
         #endregion
     }
