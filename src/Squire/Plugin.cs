@@ -226,16 +226,16 @@ namespace Squire
                         active.Add(enchant.SpellId);
 
                 // Find all kits
-                Dictionary<int, KitInfo> k = new Dictionary<int, KitInfo>();
+                Dictionary<int, KitInfo> kits = new Dictionary<int, KitInfo>();
                 foreach (Decal.Adapter.Wrappers.WorldObject item in Core.WorldFilter.GetInventory())
                 {
                     if (item.Values(Decal.Adapter.Wrappers.LongValueKey.EquippedSlots) > 0)
                     {
-                        k[item.Id] = new KitInfo();
-                        k[item.Id].obj = item;
+                        kits[item.Id] = new KitInfo();
+                        kits[item.Id].obj = item;
                         if (item.HasIdData)
                         {
-                            k[item.Id].active = true;
+                            kits[item.Id].active = true;
                             mana.Clear();
                             for (int i = 0; i < item.Values(Decal.Adapter.Wrappers.LongValueKey.ActiveSpellCount); i++)
                                 mana.Add(item.ActiveSpell(i));
@@ -273,7 +273,7 @@ namespace Squire
                                             }
                                             if (!found)
                                             {
-                                                k[item.Id].active = false;
+                                                kits[item.Id].active = false;
                                             }
                                         }
                                     }
@@ -282,19 +282,19 @@ namespace Squire
                             effectTime = ((int)Math.Ceiling(-0.2 / item.Values(Decal.Adapter.Wrappers.DoubleValueKey.ManaRateOfChange)) * 5);
                             manaCount = (int)Math.Floor(-5 * item.Values(Decal.Adapter.Wrappers.DoubleValueKey.ManaRateOfChange, 1));
                             manaCount = (manaCount < 1) ? 1 : manaCount;
-                            k[item.Id].time = new TimeSpan(0, 0, (int)(item.Values(Decal.Adapter.Wrappers.LongValueKey.CurrentMana) * effectTime / manaCount));
-                            if (k[item.Id].active)
+                            kits[item.Id].time = new TimeSpan(0, 0, (int)(item.Values(Decal.Adapter.Wrappers.LongValueKey.CurrentMana) * effectTime / manaCount));
+                            if (kits[item.Id].active)
                             {
-                                k[item.Id].time -= (DateTime.Now - lastIDs[item.Id]);
-                                k[item.Id].reduceMana = (int)((DateTime.Now - lastIDs[item.Id]).TotalSeconds / effectTime * manaCount);
-                                if (k[item.Id].reduceMana > item.Values(Decal.Adapter.Wrappers.LongValueKey.CurrentMana))
+                                kits[item.Id].time -= (DateTime.Now - lastIDs[item.Id]);
+                                kits[item.Id].reduceMana = (int)((DateTime.Now - lastIDs[item.Id]).TotalSeconds / effectTime * manaCount);
+                                if (kits[item.Id].reduceMana > item.Values(Decal.Adapter.Wrappers.LongValueKey.CurrentMana))
                                 {
-                                    k[item.Id].reduceMana = item.Values(Decal.Adapter.Wrappers.LongValueKey.CurrentMana);
+                                    kits[item.Id].reduceMana = item.Values(Decal.Adapter.Wrappers.LongValueKey.CurrentMana);
                                 }
                             }
                             else
                             {
-                                k[item.Id].reduceMana = 0;
+                                kits[item.Id].reduceMana = 0;
                             }
                         }
                     }
@@ -302,21 +302,21 @@ namespace Squire
                 for (int i = 0; i < lstKit.RowCount;)
                 {
                     int id = (int)lstKit[i][5][0];
-                    if (k.ContainsKey(id))
+                    if (kits.ContainsKey(id))
                     {
-                        lstKit[i][0][1] = (k[id].obj.Icon + SpecialIconId);
-                        lstKit[i][1][0] = k[id].obj.Name;
-                        if (!k[id].obj.HasIdData)
+                        lstKit[i][0][1] = (kits[id].obj.Icon + SpecialIconId);
+                        lstKit[i][1][0] = kits[id].obj.Name;
+                        if (!kits[id].obj.HasIdData)
                         {
                             Host.Actions.RequestId(id);
                         }
-                        if (k[id].obj.HasIdData && k[id].obj.Exists(Decal.Adapter.Wrappers.DoubleValueKey.ManaRateOfChange))
+                        if (kits[id].obj.HasIdData && kits[id].obj.Exists(Decal.Adapter.Wrappers.DoubleValueKey.ManaRateOfChange))
                         {
-                            lstKit[i][2][1] = k[id].active ? ActiveIconShow : ActiveIconHide;
-                            lstKit[i][3][0] = (k[id].obj.Values(Decal.Adapter.Wrappers.LongValueKey.CurrentMana) - (k[id].active ? k[id].reduceMana : 0)) + " / " + k[id].obj.Values(Decal.Adapter.Wrappers.LongValueKey.MaximumMana);
-                            lstKit[i][4][0] = Math.Floor(k[id].time.TotalHours).ToString() + "h" + ((k[id].time.Minutes < 10) ? "0" : "") + k[id].time.Minutes.ToString() + "m";
-                            total += (k[id].obj.Values(Decal.Adapter.Wrappers.LongValueKey.MaximumMana) - (k[id].obj.Values(Decal.Adapter.Wrappers.LongValueKey.CurrentMana) - (k[id].active ? k[id].reduceMana : 0)));
-                            lstKit[i][6][0] = k[id].time.TotalSeconds;
+                            lstKit[i][2][1] = kits[id].active ? ActiveIconShow : ActiveIconHide;
+                            lstKit[i][3][0] = (kits[id].obj.Values(Decal.Adapter.Wrappers.LongValueKey.CurrentMana) - (kits[id].active ? kits[id].reduceMana : 0)) + " / " + kits[id].obj.Values(Decal.Adapter.Wrappers.LongValueKey.MaximumMana);
+                            lstKit[i][4][0] = Math.Floor(kits[id].time.TotalHours).ToString() + "h" + ((kits[id].time.Minutes < 10) ? "0" : "") + kits[id].time.Minutes.ToString() + "m";
+                            total += (kits[id].obj.Values(Decal.Adapter.Wrappers.LongValueKey.MaximumMana) - (kits[id].obj.Values(Decal.Adapter.Wrappers.LongValueKey.CurrentMana) - (kits[id].active ? kits[id].reduceMana : 0)));
+                            lstKit[i][6][0] = kits[id].time.TotalSeconds;
                         }
                         else
                         {
@@ -325,7 +325,7 @@ namespace Squire
                             lstKit[i][4][0] = "-";
                             lstKit[i][6][0] = double.MaxValue;
                         }
-                        k.Remove(id);
+                        kits.Remove(id);
                         i++;
                     }
                     else
@@ -333,11 +333,11 @@ namespace Squire
                         lstKit.Delete(i);
                     }
                 }
-                foreach (int id in k.Keys)
+                foreach (int id in kits.Keys)
                 {
                     Decal.Adapter.Wrappers.ListRow row = lstKit.Add();
-                    row[0][1] = (k[id].obj.Icon + SpecialIconId);
-                    row[1][0] = k[id].obj.Name;
+                    row[0][1] = (kits[id].obj.Icon + SpecialIconId);
+                    row[1][0] = kits[id].obj.Name;
                     row[5][0] = id;
                     row[6][0] = double.MaxValue;
                 }
