@@ -130,11 +130,11 @@ namespace Squire
         {
             try
             {
-                if (e.Change == Decal.Adapter.Wrappers.WorldChangeType.StorageChange && e.Changed.Values(Decal.Adapter.Wrappers.LongValueKey.EquippedSlots) > 0) // StorageChange
+                if (e.Change == Decal.Adapter.Wrappers.WorldChangeType.StorageChange && e.Changed.Values(Decal.Adapter.Wrappers.LongValueKey.EquippedSlots) > 0)
                 {
                     Host.Actions.RequestId(e.Changed.Id);
                 }
-                if (e.Change == Decal.Adapter.Wrappers.WorldChangeType.IdentReceived || e.Change == Decal.Adapter.Wrappers.WorldChangeType.ObjectCreate) // ObjectCreate
+                if (e.Change == Decal.Adapter.Wrappers.WorldChangeType.IdentReceived || e.Change == Decal.Adapter.Wrappers.WorldChangeType.ObjectCreate)
                 {
                     if (e.Changed.Values(Decal.Adapter.Wrappers.LongValueKey.EquippedSlots) > 0)
                     {
