@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Squire.Tests
 {
-    public class JobTests : IDisposable
+    public class PluginTests : IDisposable
     {
         private const string ManaStoneLine = "The Mana Stone gives 100 points of mana to the following items: ";
 
